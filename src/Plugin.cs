@@ -139,9 +139,9 @@ namespace HEVSuits
         /// BootMsgText; entries past the shorter array are ignored in OnGUI.
         /// </summary>
         private static readonly float[] BootMsgTime = {
-            0.0f, 1.2f, 2.0f, 3.0f, 4.2f, 10.0f, 10.2f, 12.5f, 14.0f,
-            14.2f, 16.5f, 18.0f, 18.2f, 19.8f, 21.0f, 21.2f, 22.8f, 24.0f,
-            24.2f, 26.0f, 28.0f, 28.2f, 30.0f, 32.0f, 32.2f, 34.0f, 36.0f
+            0.0f, 1.2f, 2.0f, 3.0f, 4.2f, 10.2f, 12.5f,
+            14.2f, 16.5f, 18.2f, 19.8f, 21.2f, 22.8f,
+            24.2f, 26.0f, 28.2f, 30.0f, 32.2f, 34.0f, 36.0f
         };
         private static readonly string[] BootMsgText = {
             "ACTIVATING SYSTEMS",
