@@ -1303,10 +1303,10 @@ namespace HEVSuits
             }
 
             Log.LogInfo("Boot sequence finished (ALL SYSTEMS ONLINE).");
-            // The flag is cleared before the 2 second tail, so a new run can start while the
+            // The flag is cleared before the 4 second tail, so a new run can start while the
             // previous video and overlay are still being shut down.
             bootPlaying = false;
-            yield return new WaitForSecondsRealtime(2.0f);
+            yield return new WaitForSecondsRealtime(4.0f);
             StopBootVideo();
             bootOverlayActive = false;
         }
