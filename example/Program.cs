@@ -40,7 +40,8 @@ static class Program
                 case "move": Player(ulong.Parse(a[1])).transform.position = new Vector3(Number(a[2]), Number(a[3]), Number(a[4])); break;
                 case "battery": Battery(a[1]); break;
                 case "gui":
-                    Console.WriteLine("labels: " + string.Join(" | ", GUI.labels.Distinct()));
+                    // The HUD draws each number several times over; one of each run is enough.
+                    Console.WriteLine("labels: " + string.Join(" | ", GUI.labels.Where((l, i) => i == 0 || l != GUI.labels[i - 1])));
                     Console.WriteLine("textures: " + string.Join(", ", GUI.textures.GroupBy(t => t).Select(g => g.Count() + " x " + g.Key)));
                     break;
                 case "sounds":
