@@ -69,6 +69,8 @@ namespace UnityEngine
 
         public void SetActive(bool value) { activeSelf = value; }
 
+        public T GetComponent<T>() where T : Component { return components.OfType<T>().FirstOrDefault(); }
+
         /// <summary>Creates the component and calls its Awake at once, as the engine does.</summary>
         public T AddComponent<T>() where T : Component, new()
         {
