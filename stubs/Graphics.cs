@@ -78,9 +78,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
-        public Material(Shader shader) { this.shader = shader; }
-
-        public Shader shader { get; private set; }
+        public Material(Shader shader) { }
 
         public int renderQueue { get; set; }
 
