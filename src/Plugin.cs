@@ -1304,9 +1304,10 @@ namespace HEVSuits
 
             Log.LogInfo("Boot sequence finished (ALL SYSTEMS ONLINE).");
             // The flag is cleared before the 4 second tail, so a new run can start while the
-            // previous video and overlay are still being shut down.
+            // previous video and overlay are still being shut down; such a run keeps them.
             bootPlaying = false;
             yield return new WaitForSecondsRealtime(4.0f);
+            if (bootPlaying) yield break;
             StopBootVideo();
             bootOverlayActive = false;
         }
