@@ -329,22 +329,22 @@ namespace HEVSuits
         // Builds a Material using the first shader that supports blend control or is additive.
         private static void CreateAdditiveMaterial()
         {
-            string[] passMs = { "Particles/Standard Unlit", "Legacy Shaders/Particles/Additive", "Particles/Additive",
-                                "Mobile/Particles/Additive", "Legacy Shaders/Particles/Additive (Soft)", "Sprites/Default" };
+            string[] shaderNames = { "Particles/Standard Unlit", "Legacy Shaders/Particles/Additive", "Particles/Additive",
+                                     "Mobile/Particles/Additive", "Legacy Shaders/Particles/Additive (Soft)", "Sprites/Default" };
             // Shaders are tried in order and the first one that can blend additively wins; if none
             // qualifies videoMat stays null and OnGUI never draws the video.
-            for (int si = 0; si < passMs.Length; si++)
+            for (int si = 0; si < shaderNames.Length; si++)
             {
                 Shader sh = null;
-                try { sh = Shader.Find(passMs[si]); } catch { }
-                if (sh == null) { Log.LogInfo("Shader not found: " + passMs[si]); continue; }
+                try { sh = Shader.Find(shaderNames[si]); } catch { }
+                if (sh == null) { Log.LogInfo("Shader not found: " + shaderNames[si]); continue; }
 
                 try
                 {
                     // Always build our own material so we can explicitly set blend factors.
                     Material m = new Material(sh); m.name = "HEVVideoAdditive";
 
-                    bool isAdditive = passMs[si].ToLowerInvariant().Contains("additive");
+                    bool isAdditive = shaderNames[si].ToLowerInvariant().Contains("additive");
                     bool blendOverride = false;
                     // Force additive blending: src=SrcAlpha, dst=One
                     if (m.HasProperty("_SrcBlend") && m.HasProperty("_DstBlend"))
@@ -360,7 +360,7 @@ namespace HEVSuits
                     // 不加色的着色器会把黑画面画成黑块，绝不能当加色视频材质用
                     if (!blendOverride && !isAdditive)
                     {
-                        Log.LogInfo("Shader '" + passMs[si] + "' 无混合控制且非加色，跳过（会导致画面变黑）");
+                        Log.LogInfo("Shader '" + shaderNames[si] + "' 无混合控制且非加色，跳过（会导致画面变黑）");
                         continue;
                     }
                     if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", Color.white);
@@ -370,7 +370,7 @@ namespace HEVSuits
                     Log.LogInfo(string.Format("Additive material ready: shader = {0} (blendOverride={1})", sh.name, blendOverride));
                     return;
                 }
-                catch (Exception e) { Log.LogWarning("Material creation failed for " + passMs[si] + ": " + e.Message); continue; }
+                catch (Exception e) { Log.LogWarning("Material creation failed for " + shaderNames[si] + ": " + e.Message); continue; }
             }
             Log.LogWarning("找不到可加色的着色器 → 启动视频将不播放（避免画面变黑），改用文字覆盖层。");
         }
