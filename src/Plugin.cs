@@ -903,18 +903,18 @@ namespace HEVSuits
             float cx = 24f, cy = 24f;
             // Fully opaque inside radius 16.32, then fading quadratically to 0.55 at most and to
             // zero at radius 24.
-            float outer = 16.32f, inner = 24f;
+            float inner = 16.32f, outer = 24f;
             for (int x = 0; x < 48; x++)
             {
                 for (int y = 0; y < 48; y++)
                 {
                     float d = Mathf.Sqrt((y - cy) * (y - cy) + (x - cx) * (x - cx));
                     float a;
-                    if (d <= outer) a = 1f;
-                    else if (d >= inner) a = 0f;
+                    if (d <= inner) a = 1f;
+                    else if (d >= outer) a = 0f;
                     else
                     {
-                        float t = 1f - (d - outer) / (inner - outer);
+                        float t = 1f - (d - inner) / (outer - inner);
                         a = t * t * 0.55f;
                     }
                     // The index is column-major; since the dot is symmetric this does not change
