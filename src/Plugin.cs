@@ -1189,7 +1189,7 @@ namespace HEVSuits
             // itself still returns false.
             if (preloading)
             {
-                Instance.StartCoroutine(PlayLaterFollow(name, Vector3.zero));
+                Instance.StartCoroutine(PlayLaterAt(name, Vector3.zero));
                 return false;
             }
 
@@ -1197,13 +1197,13 @@ namespace HEVSuits
             return false;
         }
 
-        private static IEnumerator PlayLaterFollow(string name, Vector3 targetPos)
+        private static IEnumerator PlayLaterAt(string name, Vector3 worldPos)
         {
             yield return new WaitForSecondsRealtime(0.5f);
             AudioClip clip;
             if (cache.TryGetValue(name, out clip) && clip != null)
             {
-                SpawnSource(clip, 0.75f, targetPos, null);
+                SpawnSource(clip, 0.75f, worldPos, null);
             }
         }
 
