@@ -446,7 +446,7 @@ namespace HEVSuits
 
                 // Health is treated as out of 100 and clamped, so 45 health gives 0.45 and values
                 // over 100 give 1.
-                float pct = Mathf.Clamp01((float)__instance.health / 100.0f);
+                float pct = Mathf.Clamp01(__instance.health / 100.0f);
 
                 // IMPORTANT: don't assume the local id equals "player 0"
                 if (__instance == local)
@@ -747,13 +747,12 @@ namespace HEVSuits
             float s = Mathf.Clamp(HudScale.Value, 0.5f, 2.5f);
             EnsureHudResources();
 
-            float health = Mathf.Clamp((float)local.health, 0f, 100f);
+            float health = Mathf.Clamp(local.health, 0f, 100f);
             float battery;
             bool hasBattery = TryGetHeldBatteryPercent(local, out battery);
 
             // UI 缩放换算系数（以 1080p 为基准）
             float u = (Screen.height / 1080f) * s;
-            float pad = 0f;
 
             // ---- dynamic colours ----
             Color bright = health <= 25f ? new Color(1f, 0.1f, 0.1f) : new Color(1f, 0.941f, 0.204f);
@@ -773,7 +772,7 @@ namespace HEVSuits
             // ---- health: dot + scan text ----
             Color oldC = GUI.color;
             GUI.color = bright;
-            GUI.DrawTexture(new Rect(xBase + pad + 2f * u, yBase + 8f * u, 23f * u, 23f * u), texDot, ScaleMode.ScaleToFit, true);
+            GUI.DrawTexture(new Rect(xBase + 2f * u, yBase + 8f * u, 23f * u, 23f * u), texDot, ScaleMode.ScaleToFit, true);
             GUI.color = oldC;
 
             float textX = xBase + 36f * u;
@@ -1053,8 +1052,7 @@ namespace HEVSuits
             // The panel slides in over the first 0.35 seconds of boot time with ease-in, landing
             // at x = 26.
             float t = Mathf.Clamp01(elapsed / 0.35f);
-            float slideX = Mathf.Lerp(-(boxW + 10f), 26f, t * t);
-            float boxX = slideX;
+            float boxX = Mathf.Lerp(-(boxW + 10f), 26f, t * t);
             float boxY = Screen.height * 0.5f - boxH * 0.5f;
 
             GUI.DrawTexture(new Rect(boxX, boxY, boxW, boxH), texPanel);
